@@ -26,10 +26,6 @@ namespace Rendario.Imaging
             get { return this.value; }
             set { this.value = value; }
             }
-
-        public MementoItem()
-            {
-            }
         }
 
     [Serializable()]

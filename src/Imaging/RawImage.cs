@@ -71,7 +71,7 @@ namespace Rendario.Imaging
                 pixelEncoding = Encoding.Rgb24;
                 format = PixelFormat.Format24bppRgb;
                 }
-            int rowBytes = width * BytesPerPixel;
+            int rowBytes = width * BytesPerPixel(pixelEncoding);
             data = new byte[rowBytes * height];
             BitmapData locked = bitmap.LockBits(new Rectangle(0, 0, width, height), ImageLockMode.ReadOnly, format);
             try
@@ -89,9 +89,9 @@ namespace Rendario.Imaging
                 }
             }
 
-        private int BytesPerPixel
+        private static int BytesPerPixel(Encoding encoding)
             {
-            get { return pixelEncoding == Encoding.Gray8 ? 1 : 3; }
+            return encoding == Encoding.Gray8 ? 1 : 3;
             }
 
         /// <summary>
@@ -134,7 +134,7 @@ namespace Rendario.Imaging
                 {
                 bitmap = new Bitmap(width, height, PixelFormat.Format24bppRgb);
                 }
-            int rowBytes = width * BytesPerPixel;
+            int rowBytes = width * BytesPerPixel(pixelEncoding);
             BitmapData locked = bitmap.LockBits(new Rectangle(0, 0, width, height), ImageLockMode.WriteOnly, bitmap.PixelFormat);
             try
                 {
@@ -172,7 +172,7 @@ namespace Rendario.Imaging
             int width = reader.ReadInt32();
             int height = reader.ReadInt32();
             var pixelEncoding = (Encoding) reader.ReadInt32();
-            int length = width * height * (pixelEncoding == Encoding.Gray8 ? 1 : 3);
+            int length = width * height * BytesPerPixel(pixelEncoding);
             return new RawImage(width, height, pixelEncoding, reader.ReadBytes(length));
             }
 
