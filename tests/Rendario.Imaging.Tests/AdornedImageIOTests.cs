@@ -138,6 +138,12 @@ namespace Rendario.Imaging.Tests
             Assert.Equal(new[] { "Operator=Ada", "Magnification=400.5" }, loaded.Context.Items.Select(i => i.Key + "=" + i.Value));
             Assert.Equal("Lamp=On", loaded.ContextAsString);
             Assert.Null(loaded.Metadata);
+
+            // The text travels without a context too.
+            AdornedImageIO.SaveOpc(path, new AdornedImage(Pixels(), null, "Lamp=Off"));
+            loaded = AdornedImageIO.LoadOpc(path);
+            Assert.Null(loaded.Context);
+            Assert.Equal("Lamp=Off", loaded.ContextAsString);
             }
 
         [Fact]

@@ -200,8 +200,8 @@ namespace Rendario.Imaging.IO
 
         /// <summary>
         /// FileMode.Create replaces any existing file. Parts written are Version.xml (1.0) and
-        /// Image.bin, plus Context/Context.xml only when Context is set. Metadata is not stored, so
-        /// LoadOpc returns it as null.
+        /// Image.bin, plus Context/Context.xml only when Context is set and Context/Context.txt only
+        /// when ContextAsString is set. Metadata is not stored, so LoadOpc returns it as null.
         /// </summary>
         public static void SaveOpc(string packageFileName, AdornedImage image, ThumbnailSettings thumbSettings)
             {
@@ -239,21 +239,19 @@ namespace Rendario.Imaging.IO
                     System.Xml.Serialization.XmlSerializer contextSerial =
                         new System.Xml.Serialization.XmlSerializer(image.Context.Items.GetType());
                     contextSerial.Serialize(contextPart.GetStream(), image.Context.Items);
+                    }
 
-                    // Context.txt is written only inside the Context check, so ContextAsString is
-                    // dropped when Context is null.
-                    if (image.ContextAsString != null)
-                        {
-                        Uri contextTextUri = PackUriHelper.CreatePartUri(new System.Uri("Context/Context.txt", UriKind.Relative));
-                        System.IO.Packaging.PackagePart contextText = opcWrite.CreatePart(contextTextUri,
-                        System.Net.Mime.MediaTypeNames.Text.Plain,
-                        CompressionOption.NotCompressed);
-                        // Encoding.Default is the machine's ANSI code page, and LoadOpc decodes
-                        // with it too. Non-ASCII text therefore round-trips only between machines
-                        // that share that code page.
-                        byte[] contextBytes = System.Text.Encoding.Default.GetBytes(image.ContextAsString);
-                        contextText.GetStream().Write(contextBytes, 0, contextBytes.Length);
-                        }
+                if (image.ContextAsString != null)
+                    {
+                    Uri contextTextUri = PackUriHelper.CreatePartUri(new System.Uri("Context/Context.txt", UriKind.Relative));
+                    System.IO.Packaging.PackagePart contextText = opcWrite.CreatePart(contextTextUri,
+                    System.Net.Mime.MediaTypeNames.Text.Plain,
+                    CompressionOption.NotCompressed);
+                    // Encoding.Default is the machine's ANSI code page, and LoadOpc decodes
+                    // with it too. Non-ASCII text therefore round-trips only between machines
+                    // that share that code page.
+                    byte[] contextBytes = System.Text.Encoding.Default.GetBytes(image.ContextAsString);
+                    contextText.GetStream().Write(contextBytes, 0, contextBytes.Length);
                     }
                 }
             }
