@@ -86,11 +86,7 @@ namespace Rendario.Imaging.IO
                         memSerialize.Serialize(xmlSink, 
                             imageSerialize.Context.Items
                             );
-                        memStream = (MemoryStream) xmlSink.BaseStream;
-                        Byte[] serialData = memStream.ToArray();
-                        string fxlPrivate = System.Convert.ToBase64String(serialData);
-                        tiffWrite.RendarioXlPrivateData = fxlPrivate;
-                        GC.KeepAlive(fxlPrivate);
+                        tiffWrite.RendarioXlPrivateData = System.Convert.ToBase64String(memStream.ToArray());
                         }
 
                     // Null Metadata is written as an empty string. Load treats an empty Xml tag as
