@@ -77,14 +77,14 @@ namespace Rendario.Imaging.IO
                     // Context is written only for images that implement IMetadataImage and have a
                     // non-null Context. The serializer uses the runtime type of Items, and the
                     // result is stored as Base64 of the UTF-8 XML in the Xl tag.
-                    var imageSerialize = image as IMetadataImage;
-                    if (imageSerialize != null && imageSerialize.Context != null)
+                    var metadataImage = image as IMetadataImage;
+                    if (metadataImage != null && metadataImage.Context != null)
                         {
-                        var memSerialize = new System.Xml.Serialization.XmlSerializer(imageSerialize.Context.Items.GetType());
+                        var memSerialize = new System.Xml.Serialization.XmlSerializer(metadataImage.Context.Items.GetType());
                         var memStream = new MemoryStream();
                         var xmlSink = new System.Xml.XmlTextWriter(memStream, System.Text.Encoding.UTF8);
                         memSerialize.Serialize(xmlSink, 
-                            imageSerialize.Context.Items
+                            metadataImage.Context.Items
                             );
                         tiffWrite.RendarioXlPrivateData = System.Convert.ToBase64String(memStream.ToArray());
                         }
@@ -133,8 +133,8 @@ namespace Rendario.Imaging.IO
                                 {
                                     var memSerialize = new System.Xml.Serialization.XmlSerializer(typeof(MementoItemCollection));
                                     var memStream = new MemoryStream(Convert.FromBase64String(tiffLoad.RendarioXlPrivateData));
-                                    var memHelper = (MementoItemCollection)memSerialize.Deserialize(memStream);
-                                    context = new Memento(memHelper);
+                                    var items = (MementoItemCollection)memSerialize.Deserialize(memStream);
+                                    context = new Memento(items);
                                 }
                             }
                             catch
@@ -148,8 +148,8 @@ namespace Rendario.Imaging.IO
                             // by the outer catch, which can leave context set and meta null.
                             var memSerialize = new System.Xml.Serialization.XmlSerializer(typeof(MementoItemCollection));
                             var memStream = new MemoryStream(Convert.FromBase64String(tiffLoad.RendarioXlPrivateData));
-                            var memHelper=(MementoItemCollection) memSerialize.Deserialize(memStream);
-                            context = new Memento(memHelper);
+                            var items=(MementoItemCollection) memSerialize.Deserialize(memStream);
+                            context = new Memento(items);
                             meta=Memento.ConvertToMetadata(context);
                             }
                         }
@@ -176,10 +176,10 @@ namespace Rendario.Imaging.IO
             {
             System.Reflection.Assembly rendarioRawAssembly
                 = System.Reflection.Assembly.Load("Rendario.Imaging.RawImage");
-            Type tiffWriteType
+            Type tiffReaderType
                 = rendarioRawAssembly.GetType("Rendario.Imaging.IO.TiffFileReader");
             System.Reflection.MethodInfo prop =
-                tiffWriteType.GetMethod("get_IsValidRendarioImage");
+                tiffReaderType.GetMethod("get_IsValidRendarioImage");
             if (prop != null)
                 {
                 bool results = (bool) prop.Invoke(tiffFileReader, null);
@@ -277,9 +277,9 @@ namespace Rendario.Imaging.IO
                         {
                         var memSerialize =
                             new System.Xml.Serialization.XmlSerializer(typeof(MementoItemCollection));
-                        var memHelper = (MementoItemCollection)memSerialize.Deserialize(contextPart.GetStream());
+                        var items = (MementoItemCollection)memSerialize.Deserialize(contextPart.GetStream());
 
-                        context = new Memento(memHelper);
+                        context = new Memento(items);
                         }
                     }
                 Uri contextTextUri = PackUriHelper.CreatePartUri(new System.Uri("Context/Context.txt", UriKind.Relative));
